@@ -334,7 +334,7 @@ namespace AudioCodecManager
         /// dwInstance as GCHandle is pointer-sized, so the value given to acmDriverEnum reaches the
         /// callback unchanged. Native code holds the callback only during the call.
         /// </summary>
-        [DllImport("msacm32.dll", EntryPoint = "acmDriverEnum")]
+        [DllImport("Msacm32.dll", EntryPoint = "acmDriverEnum")]
         public static extern int acmDriverEnum(ACMDriverEnumCallback callback, GCHandle instance, EnumDriverFlag flags);
 
         /// <summary>
