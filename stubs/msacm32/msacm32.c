@@ -113,6 +113,14 @@ static const struct tag *find_tag(uint32_t tag)
     return NULL;
 }
 
+static const struct tag *largest_tag(void)
+{
+    const struct tag *largest = tags;
+    for (size_t i = 1; i < TAG_COUNT; i++)
+        if (tags[i].size > largest->size) largest = &tags[i];
+    return largest;
+}
+
 static int rate_supported(uint32_t rate)
 {
     for (size_t i = 0; i < RATE_COUNT; i++)
@@ -170,13 +178,12 @@ int acmMetrics(void *hao, uint32_t metric, int *value)
     case 5: case 20: case 21: case 22: case 23: case 24:
         *value = 0; /* no driver is disabled or local */
         return MMSYSERR_NOERROR;
-    case 50: case 51: { /* MAX_SIZE_FORMAT, MAX_SIZE_FILTER (there are no filter tags) */
-        uint32_t largest = 0;
-        for (size_t i = 0; metric == 50 && i < TAG_COUNT; i++)
-            if (tags[i].size > largest) largest = tags[i].size;
-        *value = (int)largest;
+    case 50: /* MAX_SIZE_FORMAT */
+        *value = (int)largest_tag()->size;
         return MMSYSERR_NOERROR;
-    }
+    case 51: /* MAX_SIZE_FILTER: there are no filter tags */
+        *value = 0;
+        return MMSYSERR_NOERROR;
     case 100: case 101: /* DRIVER_SUPPORT, DRIVER_PRIORITY */
         for (size_t i = 0; i < DRIVER_COUNT; i++)
             if (hao == &drivers[i]) {
@@ -248,19 +255,13 @@ int acmFormatTagEnum(void *had, FORMATTAGDETAILS *details, FORMATTAGENUMCB callb
 
 int acmFormatTagDetails(void *had, FORMATTAGDETAILS *details, uint32_t flags)
 {
-    size_t found = TAG_COUNT;
-    if (flags == FORMATTAGDETAILSF_FORMATTAG || (flags == FORMATTAGDETAILSF_LARGESTSIZE && details->dwFormatTag != 0)) {
-        const struct tag *t = find_tag(details->dwFormatTag);
-        if (t) found = t - tags;
-    } else if (flags == FORMATTAGDETAILSF_LARGESTSIZE) {
-        found = 0;
-        for (size_t i = 1; i < TAG_COUNT; i++)
-            if (tags[i].size > tags[found].size) found = i;
-    } else {
-        return MMSYSERR_INVALFLAG;
-    }
-    if (found == TAG_COUNT) return ACMERR_NOTPOSSIBLE;
-    fill_tag_details(details, found);
+    if (flags != FORMATTAGDETAILSF_FORMATTAG && flags != FORMATTAGDETAILSF_LARGESTSIZE) return MMSYSERR_INVALFLAG;
+    /* Each tag has one format size, so the largest size of a tag is the tag itself; tag 0 asks
+       for the largest over every tag. */
+    const struct tag *t = flags == FORMATTAGDETAILSF_LARGESTSIZE && details->dwFormatTag == 0
+        ? largest_tag() : find_tag(details->dwFormatTag);
+    if (!t) return ACMERR_NOTPOSSIBLE;
+    fill_tag_details(details, t - tags);
     return MMSYSERR_NOERROR;
 }
 
@@ -324,32 +325,6 @@ int acmStreamOpen(void **phas, void *had, const WAVEFORMAT *src, const WAVEFORMA
     return MMSYSERR_NOMEM;
 }
 
-int acmStreamClose(void *has, uint32_t flags)
-{
-    pthread_mutex_lock(&lock);
-    struct stream *s = find_stream(has);
-    if (s) streams[(uintptr_t)has - 1] = NULL;
-    pthread_mutex_unlock(&lock);
-    if (!s) return MMSYSERR_INVALHANDLE;
-    gsm_destroy(s->codec);
-    free(s);
-    return MMSYSERR_NOERROR;
-}
-
-int acmStreamSize(void *has, uint32_t input, uint32_t *output, uint32_t flags)
-{
-    if (flags != STREAMSIZEF_SOURCE && flags != STREAMSIZEF_DESTINATION) return MMSYSERR_INVALFLAG;
-    pthread_mutex_lock(&lock);
-    struct stream *s = find_stream(has);
-    int encode = s && s->encode;
-    pthread_mutex_unlock(&lock);
-    if (!s) return MMSYSERR_INVALHANDLE;
-    /* Encoding reads PCM blocks and writes GSM blocks; asking by destination swaps the two. */
-    int pcmToGsm = encode == (flags == STREAMSIZEF_SOURCE);
-    *output = pcmToGsm ? input / PCM_BLOCK * GSM_BLOCK : input / GSM_BLOCK * PCM_BLOCK;
-    return MMSYSERR_NOERROR;
-}
-
 /* Looks up the stream and keeps the lock held when it is found. */
 static int lock_stream(void *has, struct stream **s)
 {
@@ -358,6 +333,29 @@ static int lock_stream(void *has, struct stream **s)
     if (*s) return MMSYSERR_NOERROR;
     pthread_mutex_unlock(&lock);
     return MMSYSERR_INVALHANDLE;
+}
+
+int acmStreamClose(void *has, uint32_t flags)
+{
+    struct stream *s;
+    if (lock_stream(has, &s)) return MMSYSERR_INVALHANDLE;
+    streams[(uintptr_t)has - 1] = NULL;
+    pthread_mutex_unlock(&lock);
+    gsm_destroy(s->codec);
+    free(s);
+    return MMSYSERR_NOERROR;
+}
+
+int acmStreamSize(void *has, uint32_t input, uint32_t *output, uint32_t flags)
+{
+    if (flags != STREAMSIZEF_SOURCE && flags != STREAMSIZEF_DESTINATION) return MMSYSERR_INVALFLAG;
+    struct stream *s;
+    if (lock_stream(has, &s)) return MMSYSERR_INVALHANDLE;
+    /* Encoding reads PCM blocks and writes GSM blocks; asking by destination swaps the two. */
+    int pcmToGsm = s->encode == (flags == STREAMSIZEF_SOURCE);
+    pthread_mutex_unlock(&lock);
+    *output = pcmToGsm ? input / PCM_BLOCK * GSM_BLOCK : input / GSM_BLOCK * PCM_BLOCK;
+    return MMSYSERR_NOERROR;
 }
 
 int acmStreamPrepareHeader(void *has, STREAMHEADER *header, uint32_t flags)
@@ -379,41 +377,43 @@ int acmStreamUnprepareHeader(void *has, STREAMHEADER *header, uint32_t flags)
     return result;
 }
 
+/* Converts the whole blocks that fit both buffers. Called with the lock held. */
+static int convert(struct stream *s, STREAMHEADER *header, uint32_t flags)
+{
+    if (!(header->fdwStatus & STATUSF_PREPARED)) return ACMERR_UNPREPARED;
+    if (flags & STREAMCONVERTF_START) {
+        gsm fresh = new_codec();
+        if (!fresh) return MMSYSERR_NOMEM;
+        gsm_destroy(s->codec);
+        s->codec = fresh;
+    }
+    uint32_t srcBlock = s->encode ? PCM_BLOCK : GSM_BLOCK, dstBlock = s->encode ? GSM_BLOCK : PCM_BLOCK;
+    uint32_t blocks = header->cbSrcLength / srcBlock;
+    if (header->cbDstLength / dstBlock < blocks) blocks = header->cbDstLength / dstBlock;
+    gsm_signal samples[320];
+    for (uint32_t i = 0; i < blocks; i++) {
+        uint8_t *src = header->pbSrc + i * srcBlock, *dst = header->pbDst + i * dstBlock;
+        if (s->encode) {
+            memcpy(samples, src, PCM_BLOCK);
+            gsm_encode(s->codec, samples, dst);
+            gsm_encode(s->codec, samples + 160, dst + 32);
+        } else {
+            gsm_decode(s->codec, src, samples);
+            gsm_decode(s->codec, src + 33, samples + 160);
+            memcpy(dst, samples, PCM_BLOCK);
+        }
+    }
+    header->cbSrcLengthUsed = blocks * srcBlock;
+    header->cbDstLengthUsed = blocks * dstBlock;
+    header->fdwStatus |= STATUSF_DONE;
+    return MMSYSERR_NOERROR;
+}
+
 int acmStreamConvert(void *has, STREAMHEADER *header, uint32_t flags)
 {
     struct stream *s;
     if (lock_stream(has, &s)) return MMSYSERR_INVALHANDLE;
-    int result = MMSYSERR_NOERROR;
-    gsm fresh = NULL;
-    if (!(header->fdwStatus & STATUSF_PREPARED)) {
-        result = ACMERR_UNPREPARED;
-    } else if ((flags & STREAMCONVERTF_START) && !(fresh = new_codec())) {
-        result = MMSYSERR_NOMEM;
-    } else {
-        if (fresh) {
-            gsm_destroy(s->codec);
-            s->codec = fresh;
-        }
-        uint32_t srcBlock = s->encode ? PCM_BLOCK : GSM_BLOCK, dstBlock = s->encode ? GSM_BLOCK : PCM_BLOCK;
-        uint32_t blocks = header->cbSrcLength / srcBlock;
-        if (header->cbDstLength / dstBlock < blocks) blocks = header->cbDstLength / dstBlock;
-        gsm_signal samples[320];
-        for (uint32_t i = 0; i < blocks; i++) {
-            uint8_t *src = header->pbSrc + i * srcBlock, *dst = header->pbDst + i * dstBlock;
-            if (s->encode) {
-                memcpy(samples, src, PCM_BLOCK);
-                gsm_encode(s->codec, samples, dst);
-                gsm_encode(s->codec, samples + 160, dst + 32);
-            } else {
-                gsm_decode(s->codec, src, samples);
-                gsm_decode(s->codec, src + 33, samples + 160);
-                memcpy(dst, samples, PCM_BLOCK);
-            }
-        }
-        header->cbSrcLengthUsed = blocks * srcBlock;
-        header->cbDstLengthUsed = blocks * dstBlock;
-        header->fdwStatus |= STATUSF_DONE;
-    }
+    int result = convert(s, header, flags);
     pthread_mutex_unlock(&lock);
     return result;
 }
