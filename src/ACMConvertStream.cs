@@ -145,6 +145,8 @@ namespace AudioCodecManager
             // acmStreamClose releases.
             if (header != null)
                 header.Dispose();
+            // Dropped so a second Dispose, such as the finalizer's, does not unprepare it again.
+            header = null;
             ACMErrorException.ThrowIfError("acmStreamClose", ACM_Native.acmStreamClose(handle, 0));
         }
 
