@@ -45,8 +45,8 @@ namespace AudioCodecManager
             List<ACM_Native.ACMDriverDetails> driverList = dwInstance.Target as List<ACM_Native.ACMDriverDetails>;
 
             ACM_Native.ACMDriverDetails details = new ACM_Native.ACMDriverDetails();
-            // cbStruct must hold the marshaled size (920 bytes) before the call, so ACM fills no
-            // more than that.
+            // cbStruct must hold the marshaled size (920 or 924 bytes) before the call, so ACM
+            // fills no more than that.
             details.cbStruct = (uint)Marshal.SizeOf(details);
             ACMErrorException.ThrowIfError("acmDriverDetails", ACM_Native.acmDriverDetails(hadid, ref details, 0));
 

@@ -297,8 +297,8 @@ namespace AudioCodecManager
         }
 
         /// <summary>
-        /// Marshal.SizeOf is 920 bytes: 40 bytes of numbers plus 880 of ANSI strings. Pack = 1
-        /// leaves no padding between fields.
+        /// Marshal.SizeOf is 920 bytes with 4-byte handles and 924 with 8-byte ones: 36 bytes of
+        /// numbers, the icon handle and 880 of ANSI strings. Pack = 1 leaves no padding between fields.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct ACMDriverDetails
@@ -314,7 +314,7 @@ namespace AudioCodecManager
             public UInt32 fdwSupport;//	Driver support flags.
             public UInt32 cFormatTags;// Number of format tags supported by the driver. If the driver supports no format tags, this member is 0.
             public UInt32 cFilterTags;//Number of filter tags supported by the driver. If the driver supports no filter tags, this member is 0.
-            public UInt32 hicon;//Driver's custom icon.
+            public IntPtr hicon;//Driver's custom icon, a pointer-sized handle.
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = ACMDRIVERDETAILS_SHORTNAME_CHARS)]
             public string szShortName;//Driver's short name.
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = ACMDRIVERDETAILS_LONGNAME_CHARS)]

@@ -45,7 +45,8 @@ typedef struct {
     uint32_t cbStruct;
     uint8_t fccType[4], fccComp[4];
     uint16_t wMid, wPid;
-    uint32_t vdwACM, vdwDriver, fdwSupport, cFormatTags, cFilterTags, hicon;
+    uint32_t vdwACM, vdwDriver, fdwSupport, cFormatTags, cFilterTags;
+    void *hicon; /* HICON, pointer-sized */
     char szShortName[32], szLongName[128], szCopyright[80], szLicensing[128], szFeatures[512];
 } DRIVERDETAILS;
 
