@@ -121,8 +121,8 @@ namespace AudioCodecManager
             ACM_Native.ACMFormatDetails format = new ACM_Native.ACMFormatDetails();
             ACM_Native.WaveFormatEx waveFormat = new ACM_Native.WaveFormatEx();
 
-            //allocate enough space for any of the Format structures
-            IntPtr pFormatData = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ACM_Native.WaveFormatEx)));
+            //allocate enough space for any of the Format structures, and at least a WaveFormatEx
+            IntPtr pFormatData = Marshal.AllocHGlobal(Math.Max(Marshal.SizeOf(typeof(ACM_Native.WaveFormatEx)), (int)fmtSize));
 
             // With ACM_FORMATENUMF_WFORMATTAG, ACM reads the tag from this buffer and reports only
             // formats of tagId.
@@ -133,9 +133,9 @@ namespace AudioCodecManager
 
             format.cbStruct = (uint)Marshal.SizeOf(format);
             format.dwFormatTag = tagId;
-            // cbwfx is the number of bytes ACM may write at pwfx for each format. Tag 0 with the
-            // largest-size query gives the largest size over every format tag.
-            format.cbwfx = GetLargestFormatSize(0);
+            // cbwfx is the number of bytes ACM may write at pwfx for each format: the largest
+            // format of tagId, which the buffer holds.
+            format.cbwfx = fmtSize;
             format.pwfx = pFormatData;
 
 
@@ -217,8 +217,8 @@ namespace AudioCodecManager
             suggestedFormat.wFormatTag = (short)dstFormatTag;
 
             // ACM writes at most maxSize bytes into suggestedFormat, whose marshaled size is 318
-            // bytes (18 fixed plus 300 in xData).
-            uint maxSize = GetLargestFormatSize(dstFormatTag);
+            // bytes (18 fixed plus 300 in xData), so a larger format size is cut to that.
+            uint maxSize = Math.Min(GetLargestFormatSize(dstFormatTag), (uint)Marshal.SizeOf(suggestedFormat));
 
             ACMErrorException.ThrowIfError(
                 "acmFormatSuggest",
