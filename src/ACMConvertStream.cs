@@ -141,6 +141,8 @@ namespace AudioCodecManager
         /// </summary>
         public void Dispose()
         {
+            // Once closed, the handle value may belong to another stream, so it is not closed again.
+            if (isDisposed) return;
             // The header is unprepared first because Unprepare needs the stream handle that
             // acmStreamClose releases.
             if (header != null)
@@ -148,6 +150,8 @@ namespace AudioCodecManager
             // Dropped so a second Dispose, such as the finalizer's, does not unprepare it again.
             header = null;
             ACMErrorException.ThrowIfError("acmStreamClose", ACM_Native.acmStreamClose(handle, 0));
+            isDisposed = true;
+            GC.SuppressFinalize(this);
         }
 
     }

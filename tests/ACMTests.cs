@@ -127,12 +127,11 @@ namespace AudioCodecManager.Tests
             ACMErrorException error = Assert.Throws<ACMErrorException>(() => new ACMConvertStream(Pcm(8000, 16), Pcm(11025, 16)));
             Assert.Equal(ACM_Native.ACMErrorEnum.ACMERR_NOTPOSSIBLE, error.Error);
 
-            // The finalizer disposes a disposed stream again and swallows what it throws.
+            // A second Dispose leaves the closed handle alone, as its value may belong to another stream.
             ACM_Native.WaveFormatEx pcm = Pcm(8000, 16);
             ACMConvertStream stream = new ACMConvertStream(pcm, ACM.FormatSuggest(pcm, 49));
             stream.Dispose();
-            error = Assert.Throws<ACMErrorException>(() => stream.Dispose());
-            Assert.Equal(ACM_Native.ACMErrorEnum.INVALHANDLE, error.Error);
+            stream.Dispose();
         }
     }
 }
