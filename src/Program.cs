@@ -57,9 +57,12 @@ namespace AudioCodecManager
                 // produce GSM 6.10 from this input.
                 ACM_Native.WaveFormatEx gsmFmt = ACM.FormatSuggest(fmt, 0x0031);     //GSM 6.10
 
-                ACMConvertStream test = new ACMConvertStream(fmt, gsmFmt);
+                // Closed when the tick is done, so native streams do not pile up; the list only
+                // counts them.
+                using ACMConvertStream test = new ACMConvertStream(fmt, gsmFmt);
 
-                list.Add(test);
+                // Locked because the ten timers add from several pool threads at once.
+                lock (list) list.Add(test);
 
                 for (int counter = 0; counter < 10; counter++)
                 {
@@ -73,6 +76,7 @@ namespace AudioCodecManager
             }
             catch (Exception e)
             {
+                Console.WriteLine(e.ToString());
             }
             Console.WriteLine(list.Count);
         }
