@@ -165,11 +165,10 @@ namespace AudioCodecManager
                 catch (Exception e)
                 {
                     fail++;
+                    throw;
                 }
                 finally
                 { }
-
-                return null;
             }
         }
 
