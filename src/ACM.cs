@@ -22,13 +22,19 @@ namespace AudioCodecManager
             // back to each callback unchanged.
             List<ACM_Native.ACMDriverDetails> driverList = new List<ACM_Native.ACMDriverDetails>();
             // A normal handle keeps the list reachable while the only reference outside managed
-            // code is the handle value. It is freed once enumeration has returned.
+            // code is the handle value. It is freed once enumeration has returned or failed.
             GCHandle handle = GCHandle.Alloc(driverList);
-            // The callback runs once per installed driver before acmDriverEnum returns, so the
-            // list is complete afterwards and the delegate only has to live for this call. Flags 0
-            // leave out disabled drivers.
-            ACMErrorException.ThrowIfError("acmDriverEnum", ACM_Native.acmDriverEnum(DriverEnumCallback, handle, 0));
-            handle.Free();
+            try
+            {
+                // The callback runs once per installed driver before acmDriverEnum returns, so the
+                // list is complete afterwards and the delegate only has to live for this call.
+                // Flags 0 leave out disabled drivers.
+                ACMErrorException.ThrowIfError("acmDriverEnum", ACM_Native.acmDriverEnum(DriverEnumCallback, handle, 0));
+            }
+            finally
+            {
+                handle.Free();
+            }
             return driverList.ToArray();
         }
 
@@ -72,19 +78,23 @@ namespace AudioCodecManager
             List<ACM_Native.ACMFormatTagDetails> list = new List<ACM_Native.ACMFormatTagDetails>();
             GCHandle handle = GCHandle.Alloc(list);
 
-            // get format tags supported on all drivers found on the system
-            ACMErrorException.ThrowIfError(
-                "acmFormatTagEnum",
-                ACM_Native.acmFormatTagEnum(
-                    IntPtr.Zero,
-                    ref formatDetails,
-                    FormatTagEnumCallback,
-                    handle,
-                    0)
-                );
-
-
-            handle.Free();
+            try
+            {
+                // get format tags supported on all drivers found on the system
+                ACMErrorException.ThrowIfError(
+                    "acmFormatTagEnum",
+                    ACM_Native.acmFormatTagEnum(
+                        IntPtr.Zero,
+                        ref formatDetails,
+                        FormatTagEnumCallback,
+                        handle,
+                        0)
+                    );
+            }
+            finally
+            {
+                handle.Free();
+            }
             return list.ToArray();
         }
 
@@ -142,25 +152,30 @@ namespace AudioCodecManager
             List<FormatDetails> list = new List<FormatDetails>();
             GCHandle handle = GCHandle.Alloc(list);
 
-            //get all the formats for the format tag
-            ACMErrorException.ThrowIfError(
-                "acmFormatEnum",
-                ACM_Native.acmFormatEnum(
-                    IntPtr.Zero,
-                    ref format,
-                    FormatEnumCallback,
-                    handle,
-                    ACM_Native.FormatEnumFlags.ACM_FORMATENUMF_WFORMATTAG
-                )
-            );
-
-            // The buffer is freed only after acmFormatEnum has returned, because ACM writes each
-            // enumerated format into it during the call.
-            Marshal.FreeHGlobal(pFormatData);
-            GC.KeepAlive(pFormatData);
-            GC.KeepAlive(waveFormat);
-            GC.KeepAlive(format);
-            handle.Free();
+            try
+            {
+                //get all the formats for the format tag
+                ACMErrorException.ThrowIfError(
+                    "acmFormatEnum",
+                    ACM_Native.acmFormatEnum(
+                        IntPtr.Zero,
+                        ref format,
+                        FormatEnumCallback,
+                        handle,
+                        ACM_Native.FormatEnumFlags.ACM_FORMATENUMF_WFORMATTAG
+                    )
+                );
+            }
+            finally
+            {
+                // The buffer is freed only after acmFormatEnum has returned or failed, because ACM
+                // writes each enumerated format into it during the call.
+                Marshal.FreeHGlobal(pFormatData);
+                GC.KeepAlive(pFormatData);
+                GC.KeepAlive(waveFormat);
+                GC.KeepAlive(format);
+                handle.Free();
+            }
             return list.ToArray();
         }
 
@@ -247,7 +262,7 @@ namespace AudioCodecManager
             // LARGESTSIZE returns the details of the tag with the largest format size, and with
             // tag 0 it searches every tag. FORMATTAG returns the details of exactly tagId.
             ACM_Native.FormatTagDetailsEnum flags = largestSize ? ACM_Native.FormatTagDetailsEnum.ACM_FORMATTAGDETAILSF_LARGESTSIZE : ACM_Native.FormatTagDetailsEnum.ACM_FORMATTAGDETAILSF_FORMATTAG;
-            ACM_Native.acmFormatTagDetails(IntPtr.Zero, ref ret, flags);
+            ACMErrorException.ThrowIfError("acmFormatTagDetails", ACM_Native.acmFormatTagDetails(IntPtr.Zero, ref ret, flags));
             return ret;
         }
 

@@ -109,12 +109,12 @@ namespace AudioCodecManager
         {
             uint dstSize = 0;
 
-            ACM_Native.acmStreamSize(
+            ACMErrorException.ThrowIfError("acmStreamSize", ACM_Native.acmStreamSize(
                             handle,
                             srcSize,
                             ref dstSize,
                             ACM_Native.StreamSizeFlags.ACM_STREAMSIZEF_SOURCE
-                            );
+                            ));
 
             return dstSize;
 
