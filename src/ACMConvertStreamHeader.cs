@@ -201,18 +201,24 @@ namespace AudioCodecManager
         /// </summary>
         public void Dispose()
         {
+            // The handles are freed once; freeing them again would throw.
+            if (isDisposed) return;
+            isDisposed = true;
             // Suppressing the finalizer first keeps Unprepare and the handle frees from running
             // again from the finalizer.
             GC.SuppressFinalize(this);
 
             // Unprepared before the pins are released, since ACM holds the buffer addresses until
-            // then.
-            Unprepare();
-
-
-
-            srcHandle.Free();
-            dstHandle.Free();
+            // then. The pins are released even if Unprepare throws, as after a failed prepare.
+            try
+            {
+                Unprepare();
+            }
+            finally
+            {
+                srcHandle.Free();
+                dstHandle.Free();
+            }
         }
     }
 
