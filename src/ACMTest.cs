@@ -197,6 +197,7 @@ namespace AudioCodecManager
 			{
 				Console.WriteLine("Error initializing ACMConvertStream.");
 				Console.WriteLine(ex.ToString());
+				if (outStream != null) outStream.Dispose();
 				return;
 			}
 
@@ -234,9 +235,15 @@ namespace AudioCodecManager
 
 			try
 			{
-				// If the first Dispose throws, the second stream is not disposed.
-				outStream.Dispose();
-				inStream.Dispose();
+				// The second stream is disposed even if the first Dispose throws.
+				try
+				{
+					outStream.Dispose();
+				}
+				finally
+				{
+					inStream.Dispose();
+				}
 			}
 			catch (Exception ex)
 			{
