@@ -444,7 +444,7 @@ namespace AudioCodecManager
             public UInt32 cbStruct;
             public UInt32 dwFilterTag;
             public UInt32 fdwFilter;
-            public fixed UInt32 dwReserved[4];
+            public fixed UInt32 dwReserved[5];
         }
 
 
