@@ -147,7 +147,7 @@ namespace AudioCodecManager
             // acmStreamClose releases.
             if (header != null)
                 header.Dispose();
-            // Dropped so a second Dispose, such as the finalizer's, does not unprepare it again.
+            // Dropped so its buffers can be collected while the closed stream is still referenced.
             header = null;
             ACMErrorException.ThrowIfError("acmStreamClose", ACM_Native.acmStreamClose(handle, 0));
             isDisposed = true;
