@@ -162,13 +162,11 @@ namespace AudioCodecManager
                     succ++;
                     return ret;
                 }
-                catch (Exception e)
+                catch
                 {
                     fail++;
                     throw;
                 }
-                finally
-                { }
             }
         }
 
