@@ -171,9 +171,6 @@ namespace AudioCodecManager
                 // The buffer is freed only after acmFormatEnum has returned or failed, because ACM
                 // writes each enumerated format into it during the call.
                 Marshal.FreeHGlobal(pFormatData);
-                GC.KeepAlive(pFormatData);
-                GC.KeepAlive(waveFormat);
-                GC.KeepAlive(format);
                 handle.Free();
             }
             return list.ToArray();
