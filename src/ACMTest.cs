@@ -125,8 +125,8 @@ namespace AudioCodecManager
 				{
  					// Both variants of the tag query must succeed for a tag to count as passed;
  					// any exception counts it as one failure.
- 					ACM_Native.ACMFormatTagDetails newTagNoSupport = ACM.FormatTagDetails(tag.dwFormatTag, false);
-					ACM_Native.ACMFormatTagDetails newTag = ACM.FormatTagDetails(tag.dwFormatTag, true);
+ 					ACM.FormatTagDetails(tag.dwFormatTag, false);
+					ACM.FormatTagDetails(tag.dwFormatTag, true);
 				}
 				catch
 				{
