@@ -67,18 +67,18 @@ namespace AudioCodecManager
 		{
 			Console.WriteLine("FORMAT SUGGEST   PCM -> GSM");
 
-			ACM_Native.WaveFormatEx toFormat = new ACM_Native.WaveFormatEx();
-			toFormat.wFormatTag = 1;
-			toFormat.nSamplesPerSec = 11025;
-			toFormat.wBitsPerSample = 16;
-			toFormat.nChannels = 1;
+			ACM_Native.WaveFormatEx srcFormat = new ACM_Native.WaveFormatEx();
+			srcFormat.wFormatTag = 1;
+			srcFormat.nSamplesPerSec = 11025;
+			srcFormat.wBitsPerSample = 16;
+			srcFormat.nChannels = 1;
 			// 16-bit mono gives 2 bytes per frame, and 2 * 11025 = 22050 bytes per second.
-			toFormat.nBlockAlign = 2;
-			toFormat.nAvgBytesPerSec = 22050;
+			srcFormat.nBlockAlign = 2;
+			srcFormat.nAvgBytesPerSec = 22050;
 
 			try
 			{
-				ACM_Native.WaveFormatEx format = ACM.FormatSuggest(toFormat, 49);
+				ACM_Native.WaveFormatEx format = ACM.FormatSuggest(srcFormat, 49);
 
 				Console.WriteLine("wFormatTag = {0}", format.wFormatTag);
 				Console.WriteLine("nAvgBytesPerSec = {0}", format.nAvgBytesPerSec);
